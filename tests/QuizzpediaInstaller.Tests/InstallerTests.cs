@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -58,6 +59,60 @@ namespace quizzpediaInstaller
             Assert.True(program.WaitForExit(10000));
             program.WaitForExit(); // and for the end of its output
             Assert.Equal("MongoDB is not installed", printed().Trim());
+        }
+
+        [Fact]
+        public void isInstalledSearchesBothRegistryViews() {
+            Assert.True(Util.isInstalled("MongoDB"));
+            Assert.True(Util.isInstalled("Node.js"));
+            Assert.False(Util.isInstalled("Quizzpedia"));
+        }
+
+        [Fact]
+        public void mongoRunsFromStartMongoUntilStopMongo() {
+            mongo = Util.startMongo();
+            int id = mongo.Id;
+
+            Assert.False(mongo.HasExited);
+            Util.stopMongo(mongo);
+            Assert.True(eventually(() => Process.GetProcesses().All(process => process.Id != id)));
+        }
+
+        [Fact]
+        public void startMongoPrintsTheErrorWhenMongodIsMissing() {
+            TextWriter console = Console.Out;
+            StringWriter error = new StringWriter();
+            Environment.SetEnvironmentVariable("PATH", app);
+            Console.SetOut(error);
+            Util.startMongo();
+            Console.SetOut(console);
+            Assert.NotEmpty(error.ToString().Trim());
+            Assert.DoesNotContain("Mongo Started", error.ToString());
+        }
+
+        [Fact]
+        public void installNodeModulesRunsNpmInstallHere() {
+            Util.installNodeModules();
+
+            Assert.True(File.Exists(app + "/package-lock.json"));
+        }
+
+        [Fact]
+        public void populateDBRunsBootstrapHere() {
+            Util.populateDB();
+
+            Assert.Contains("What is the capital of France?", File.ReadAllText(app + "/db.json"));
+        }
+
+        [Fact]
+        public void serverRunsFromStartServerUntilStopServer() {
+            Util.populateDB();
+            server = Util.startServer();
+
+            Assert.True(eventually(() => get() != null));
+            Assert.Contains("What is the capital of France?", get());
+            Util.stopServer(server);
+            Assert.True(eventually(() => get() == null));
         }
 
         Process run(string store) {
