@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace quizzpediaInstaller
 {
@@ -13,9 +14,9 @@ namespace quizzpediaInstaller
             }
 
             Util.installNodeModules();
-            var mongo = Util.startMongo();
+            Process mongo = Util.startMongo();
             Util.populateDB();
-            var server = Util.startServer();
+            Process server = Util.startServer();
 
             Console.WriteLine("Press Enter to stop the server");
             Console.ReadLine();
