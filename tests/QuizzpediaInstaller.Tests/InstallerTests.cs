@@ -21,8 +21,9 @@ namespace quizzpediaInstaller
 
         public InstallerTests() {
             foreach (string file in Directory.GetFiles(stubs + "/registry", "values.xml", SearchOption.AllDirectories)) {
-                Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(stubs + "/registry", registry)));
-                File.Copy(file, file.Replace(stubs + "/registry", registry), true);
+                string copy = file.Replace(stubs + "/registry", registry);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
             }
             Directory.CreateDirectory(app);
             foreach (string file in new[] { "package.json", "bootstrap.js", "server.js" }) {
